@@ -32,8 +32,9 @@ namespace Lanrator.Security.Tests
         {
             Exec("TRUNCATE ActiveUserSession, SecurityServers, SecurityCacheRefreshRequest, EmployeeRole, RolePermission, RoleDef, Employee, InsiteSiteInfo, Site, EmailQueue RESTART IDENTITY");
             Exec("UPDATE SiteState SET LicExpNotificationState = 0");
-            // alice holds the User permission in mode 1; bob only in mode 0, so he is disabled.
-            Exec("INSERT INTO Employee (EmployeeName, DomainName) VALUES ('alice', 'LANRATOR'), ('bob', NULL), ('carol', 'LANRATOR')");
+            // alice and carol hold the User permission in mode 1; bob only in mode 0, so he is
+            // disabled. carol has no domain of her own.
+            Exec("INSERT INTO Employee (EmployeeName, DomainName) VALUES ('alice', 'LANRATOR'), ('bob', 'LANRATOR'), ('carol', NULL)");
             Exec("INSERT INTO RoleDef (RoleName, Description) VALUES ('Users', 'Can log in'), ('Engineers', 'Engineering'), ('Disabled', 'No login')");
             Exec("INSERT INTO EmployeeRole VALUES (1, 1), (1, 2), (2, 3), (3, 1)");
             Exec("INSERT INTO RolePermission VALUES (1, 1, 1, 0, NULL, NULL), (3, 1, 0, 0, NULL, NULL), " +
