@@ -56,7 +56,8 @@ namespace Lanrator.Security.Tests
 
             object[] rows = new SecurityCacheRefreshRequest().DBSelectMultiple("EntityType = 1", "EntityName");
             Assert.Equal(new[] { "a", "c" }, rows.Cast<SecurityCacheRefreshRequest>().Select(r => r.EntityName));
-            Assert.Equal(new long[] { 3, 1 }, rows.Cast<SecurityCacheRefreshRequest>().Select(r => r.SecurityCacheRefreshRequestId));
+            long first = Convert.ToInt64(Scalar("SELECT MIN(SecurityCacheRefreshRequestId) FROM SecurityCacheRefreshRequest"));
+            Assert.Equal(new[] { first + 2, first }, rows.Cast<SecurityCacheRefreshRequest>().Select(r => r.SecurityCacheRefreshRequestId));
             Assert.Equal(3, new SecurityCacheRefreshRequest().DBSelectMultiple().Length);
         }
     }

@@ -30,7 +30,10 @@ namespace Lanrator.Security.Tests
 
         protected TestSupport()
         {
-            Exec("TRUNCATE ActiveUserSession, SecurityServers, SecurityCacheRefreshRequest, EmployeeRole, RolePermission, RoleDef, Employee, InsiteSiteInfo, Site, EmailQueue RESTART IDENTITY");
+            // This host's SecurityServers row and the refresh request ids live on across tests, as
+            // SecurityServers keeps them in memory.
+            Exec("TRUNCATE ActiveUserSession, EmployeeRole, RolePermission, RoleDef, Employee, InsiteSiteInfo, Site, EmailQueue RESTART IDENTITY");
+            Exec("DELETE FROM SecurityCacheRefreshRequest");
             Exec("UPDATE SiteState SET LicExpNotificationState = 0");
             // alice and carol hold the User permission in mode 1; bob only in mode 0, so he is
             // disabled. carol has no domain of her own.
