@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
+using System.ServiceModel;
 using Lanrator.Security.RBAC.Interfaces;
 using Lanrator.Security.RBAC.Services;
 using Microsoft.Practices.EnterpriseLibrary.Caching;
@@ -8,9 +9,26 @@ using Xunit;
 
 namespace Lanrator.Security.Tests
 {
-    public class AuthorizationTests : TestSupport
+    /// <summary>
+    /// Calls the service over net.tcp, hosted by type as SecurityServiceRunner hosts it.
+    /// </summary>
+    public class AuthorizationTests : TestSupport, IDisposable
     {
-        private readonly AuthorizationService mService = new AuthorizationService();
+        private readonly ServiceHost mHost = new ServiceHost(typeof(AuthorizationService));
+        private readonly ChannelFactory<IAuthorizationService> mFactory = new ChannelFactory<IAuthorizationService>("AuthorizationService");
+        private readonly IAuthorizationService mService;
+
+        public AuthorizationTests()
+        {
+            mHost.Open();
+            mService = mFactory.CreateChannel();
+        }
+
+        public void Dispose()
+        {
+            mFactory.Close();
+            mHost.Close();
+        }
 
         private static string Session(string user)
         {
