@@ -60,7 +60,7 @@ namespace Lanrator.Security.Tests
 
         private static void Request(string entityName, int entityType)
         {
-            Exec("INSERT INTO SecurityCacheRefreshRequest (EntityName, EntityType) VALUES ('" + entityName + "', " + entityType + ")");
+            Exec("INSERT INTO SecurityCacheRefreshRequest (EntityName, EntityType) VALUES (@p0, @p1)", entityName, entityType);
         }
 
         [Fact]
@@ -119,7 +119,7 @@ namespace Lanrator.Security.Tests
         public void ThisHostRegistersOnceAndKeepsItsServerIdOnTheNextStart()
         {
             SecurityServers.Initialize();
-            object serverId = Scalar("SELECT ServerId FROM SecurityServers WHERE HostName = '" + Environment.MachineName + "'");
+            object serverId = Scalar("SELECT ServerId FROM SecurityServers WHERE HostName = @p0", Environment.MachineName);
 
             AppDomain nextStart = AppDomain.CreateDomain("next start", null, AppDomain.CurrentDomain.SetupInformation);
             nextStart.DoCallBack(SecurityServers.Initialize);
@@ -144,8 +144,7 @@ namespace Lanrator.Security.Tests
 
             Assert.Equal("", Modes(session, "alice", "", 0, 100));
             Assert.DoesNotContain("Engineers", Roles(session));
-            Assert.Equal(Scalar("SELECT MAX(SecurityCacheRefreshRequestId) FROM SecurityCacheRefreshRequest"),
-                Scalar("SELECT LastUpdateCacheId FROM SecurityServers WHERE HostName = '" + Environment.MachineName + "'"));
+            Assert.Equal(Scalar("SELECT MAX(SecurityCacheRefreshRequestId) FROM SecurityCacheRefreshRequest"), LastUpdateCacheId());
             Assert.True(EventLogged("Error while processing the cache refresh request"));
         }
 

@@ -38,8 +38,7 @@ namespace Lanrator.Security.Tests
             processor.Start();
 
             Assert.True(WaitFor(() => EventLogged("License for LanratorApplicationServer is expired, contact your licensing administrator.")));
-            Assert.True(WaitFor(() => Scalar("SELECT MAX(SecurityCacheRefreshRequestId) FROM SecurityCacheRefreshRequest").Equals(
-                Scalar("SELECT LastUpdateCacheId FROM SecurityServers WHERE HostName = '" + Environment.MachineName + "'"))));
+            Assert.True(WaitFor(() => Scalar("SELECT MAX(SecurityCacheRefreshRequestId) FROM SecurityCacheRefreshRequest").Equals(LastUpdateCacheId())));
             Assert.Empty(errors);
 
             StopLicenseService();
@@ -65,7 +64,7 @@ namespace Lanrator.Security.Tests
             ActiveUserSession session = new ActiveUserSession { UserName = user, UserDomain = Domain, ApplicationName = "DESIGNER", LastActivityDate = DateTime.Now.AddMinutes(-tableMinutesAgo) };
             session.DBInsert();
             UserSession.GetSession(session.ActiveUserSessionId);
-            Exec("UPDATE ActiveUserSession SET LastActivityDate = '" + session.LastActivityDate.ToString("s") + "', LastActivityDateGMT = '" + session.LastActivityDateGMT.ToString("s") + "' WHERE ActiveUserSessionId = '" + session.ActiveUserSessionId + "'");
+            Exec("UPDATE ActiveUserSession SET LastActivityDate = @p0, LastActivityDateGMT = @p1 WHERE ActiveUserSessionId = @p2", session.LastActivityDate, session.LastActivityDateGMT, session.ActiveUserSessionId);
             SessionItem(session.ActiveUserSessionId).SetLastAccessedTime(DateTime.Now.AddMinutes(-cacheMinutesAgo));
             SessionItem(session.CacheKeyName).SetLastAccessedTime(DateTime.Now.AddMinutes(-cacheMinutesAgo));
             return session;
@@ -73,7 +72,7 @@ namespace Lanrator.Security.Tests
 
         private static DateTime TableActivity(ActiveUserSession session)
         {
-            return (DateTime)Scalar("SELECT LastActivityDateGMT FROM ActiveUserSession WHERE ActiveUserSessionId = '" + session.ActiveUserSessionId + "'");
+            return (DateTime)Scalar("SELECT LastActivityDateGMT FROM ActiveUserSession WHERE ActiveUserSessionId = @p0", session.ActiveUserSessionId);
         }
 
         [Fact]
@@ -83,7 +82,7 @@ namespace Lanrator.Security.Tests
             ActiveUserSession active = CachedSession("CAROL", 0, 10);
             ActiveUserSession missing = CachedSession("BOB", 0, 0);
             ActiveUserSession staleCache = CachedSession("DAVE", 29, 1);
-            Exec("DELETE FROM ActiveUserSession WHERE ActiveUserSessionId = '" + missing.ActiveUserSessionId + "'");
+            Exec("DELETE FROM ActiveUserSession WHERE ActiveUserSessionId = @p0", missing.ActiveUserSessionId);
 
             UserSession.TimeoutIdleSessions();
 

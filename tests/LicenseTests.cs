@@ -29,7 +29,7 @@ namespace Lanrator.Security.Tests
             if (recipients)
                 Setting("LicExpEmailRecipients", "ops@example.com");
             if (site)
-                Exec("INSERT INTO Site VALUES ('Main', " + (transport ? "'SMTP1'" : "NULL") + ")");
+                Exec("INSERT INTO Site VALUES ('Main', @p0)", transport ? "SMTP1" : null);
             if (sender)
                 Setting("LicExpEmailSender", "security@example.com");
         }

@@ -51,20 +51,25 @@ namespace Lanrator.Security.Tests
             WriteDirectory(40, 0x200);
         }
 
-        public static void Exec(string sql)
+        public static void Exec(string sql, params object[] values)
         {
-            DataAccessComponentBase.DBExecAdhoc(null, sql);
+            DataAccessComponentBase.Exec(null, sql, values);
         }
 
-        public static object Scalar(string sql)
+        public static object Scalar(string sql, params object[] values)
         {
-            return DataAccessComponentBase.DBSelectAdhoc(sql).Rows[0][0];
+            return DataAccessComponentBase.Select(sql, values).Rows[0][0];
+        }
+
+        public static object LastUpdateCacheId()
+        {
+            return Scalar("SELECT LastUpdateCacheId FROM SecurityServers WHERE HostName = @p0", Environment.MachineName);
         }
 
         public static void Setting(string name, string value)
         {
-            Exec("DELETE FROM InsiteSiteInfo WHERE TName = '" + name + "'");
-            Exec("INSERT INTO InsiteSiteInfo VALUES ('" + name + "', '" + value + "')");
+            Exec("DELETE FROM InsiteSiteInfo WHERE TName = @p0", name);
+            Exec("INSERT INTO InsiteSiteInfo VALUES (@p0, @p1)", name, value);
         }
 
         /// <summary>
