@@ -30,6 +30,9 @@ namespace Lanrator.Security.Tests
 
         protected TestSupport()
         {
+            // Caches first, so a background idle-session pass finds no session to write back.
+            foreach (string cache in new[] { "ActiveUserSessionCache", "ResolvedUserPermissionsCache", "ResolvedUserRolesCache", "LogonUserCache", "GenericCache" })
+                CacheFactory.GetCacheManager(cache).Flush();
             // This host's SecurityServers row and the refresh request ids live on across tests, as
             // SecurityServers keeps them in memory.
             Exec("TRUNCATE ActiveUserSession, EmployeeRole, RolePermission, RoleDef, Employee, InsiteSiteInfo, Site, EmailQueue RESTART IDENTITY");
@@ -42,8 +45,6 @@ namespace Lanrator.Security.Tests
             Exec("INSERT INTO EmployeeRole VALUES (1, 1), (1, 2), (2, 3), (3, 1)");
             Exec("INSERT INTO RolePermission VALUES (1, 1, 1, 0, NULL, NULL), (3, 1, 0, 0, NULL, NULL), " +
                 "(2, 5, 3, 100, 'PART-1', 'O''Brien Ltd'), (2, 5, 7, 100, 'PART-2', 'Acme'), (2, 6, 2, 100, 'PART-1', 'Acme')");
-            foreach (string cache in new[] { "ActiveUserSessionCache", "ResolvedUserPermissionsCache", "ResolvedUserRolesCache", "LogonUserCache", "GenericCache" })
-                CacheFactory.GetCacheManager(cache).Flush();
             CacheFactory.GetCacheManager("GenericCache").Add("ConcurrentUsersCount", 5);
             if (Directory.Exists(EventLogFolder))
                 foreach (string file in Directory.GetFiles(EventLogFolder, "*.log", SearchOption.AllDirectories))
