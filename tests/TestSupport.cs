@@ -80,16 +80,11 @@ namespace Lanrator.Security.Tests
         {
             using (Aes aes = Aes.Create())
             {
-                aes.Key = FromHex(ConfigurationManager.AppSettings["CryptKey"]);
-                aes.IV = FromHex(ConfigurationManager.AppSettings["CryptIV"]);
+                aes.Key = CryptUtil.FromHex(ConfigurationManager.AppSettings["CryptKey"]);
+                aes.IV = CryptUtil.FromHex(ConfigurationManager.AppSettings["CryptIV"]);
                 byte[] plain = Encoding.UTF8.GetBytes(password);
                 return Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length));
             }
-        }
-
-        private static byte[] FromHex(string hex)
-        {
-            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace Lanrator.Data
             }
         }
 
-        private static byte[] FromHex(string hex)
+        internal static byte[] FromHex(string hex)
         {
             byte[] bytes = new byte[hex.Length / 2];
             for (int i = 0; i < bytes.Length; i++)

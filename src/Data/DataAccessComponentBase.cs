@@ -102,18 +102,20 @@ namespace Lanrator.Data
 
         public void DBUpdate()
         {
-            List<PropertyInfo> columns = Columns.Where(p => !ColumnOf(p).IsPrimaryKeyField).ToList();
-            columns.Add(PrimaryKey);
+            PropertyInfo key = PrimaryKey;
+            List<PropertyInfo> columns = Columns.Where(p => p != key).ToList();
             string sql = string.Format("UPDATE {0} SET {1} WHERE {2} = @p{3}", Table.TableName,
-                string.Join(", ", columns.Take(columns.Count - 1).Select((p, i) => ColumnOf(p).ColumnName + " = @p" + i)),
-                ColumnOf(PrimaryKey).ColumnName, columns.Count - 1);
+                string.Join(", ", columns.Select((p, i) => ColumnOf(p).ColumnName + " = @p" + i)),
+                ColumnOf(key).ColumnName, columns.Count);
+            columns.Add(key);
             Exec(null, sql, columns.Select(p => p.GetValue(this, null)).ToArray());
         }
 
         public void DBDelete()
         {
-            string sql = string.Format("DELETE FROM {0} WHERE {1} = @p0", Table.TableName, ColumnOf(PrimaryKey).ColumnName);
-            Exec(null, sql, PrimaryKey.GetValue(this, null));
+            PropertyInfo key = PrimaryKey;
+            string sql = string.Format("DELETE FROM {0} WHERE {1} = @p0", Table.TableName, ColumnOf(key).ColumnName);
+            Exec(null, sql, key.GetValue(this, null));
         }
 
         public void DBExec(string sql)

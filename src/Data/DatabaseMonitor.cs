@@ -1,7 +1,5 @@
 using System;
-using System.Data.Common;
 using System.Threading;
-using Microsoft.Practices.EnterpriseLibrary.Data;
 
 namespace Lanrator.Data
 {
@@ -41,13 +39,7 @@ namespace Lanrator.Data
                 DatabaseStateEnum newState = DatabaseStateEnum.Online;
                 try
                 {
-                    using (DbConnection connection = DatabaseFactory.CreateDatabase().CreateConnection())
-                    {
-                        connection.Open();
-                        DbCommand command = connection.CreateCommand();
-                        command.CommandText = "SELECT 1";
-                        command.ExecuteScalar();
-                    }
+                    DataAccessComponentBase.Select("SELECT 1");
                 }
                 catch (Exception)
                 {

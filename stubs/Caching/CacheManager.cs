@@ -77,7 +77,8 @@ namespace Microsoft.Practices.EnterpriseLibrary.Caching
     }
 
     /// <summary>
-    /// The store behind a CacheManager; expired items are dropped whenever it is read.
+    /// The store behind a CacheManager; an expired item is dropped when it is looked up or the
+    /// state is read.
     /// </summary>
     public class Cache
     {
@@ -102,8 +103,11 @@ namespace Microsoft.Practices.EnterpriseLibrary.Caching
         {
             lock (mItems)
             {
-                RemoveExpired();
-                return (CacheItem)mItems[key];
+                CacheItem item = (CacheItem)mItems[key];
+                if (item == null || !item.HasExpired())
+                    return item;
+                mItems.Remove(key);
+                return null;
             }
         }
 
