@@ -114,6 +114,7 @@ namespace Lanrator.Security.RBAC.Services
         String TimeoutStr = Convert.ToInt32(SiteConfig.GetValue("RBACIdleSessionTimeout", "30", false)).ToString();
 
         String Sql = "DELETE FROM ActiveUserSession WHERE ";
+        object[] values = new object[0];
         switch (GetDBType())
         {
           case Util.DBTypeEnum.Oracle:
@@ -123,8 +124,13 @@ namespace Lanrator.Security.RBAC.Services
           case Util.DBTypeEnum.MSSQL:
             Sql += "DATEDIFF(minute, LastActivityDateGMT,GETUTCDATE())>" + TimeoutStr;
             break;
+
+          case Util.DBTypeEnum.PostgreSQL:
+            Sql += "LastActivityDateGMT < (now() AT TIME ZONE 'UTC') - @p0 * INTERVAL '1 minute'";
+            values = new object[] { Convert.ToInt32(TimeoutStr) };
+            break;
         }
-        DBExec(Sql);
+        DBExec(Sql, values);
 
       }
       catch (Exception e)

@@ -57,8 +57,8 @@ namespace Lanrator.Security.RBAC.Services
         {
             try
             {
-                // Only the Oracle and SQL Server branches add a condition; for any other database
-                // type the command ends after WHERE and fails, and that failure is only traced.
+                // Only the Oracle, SQL Server and PostgreSQL branches add a condition; for any other
+                // database type the command ends after WHERE and fails, and that failure is only traced.
                 string sCmd = "DELETE FROM SecurityCacheRefreshRequest WHERE ";
 
                 switch (GetDBType())
@@ -69,6 +69,8 @@ namespace Lanrator.Security.RBAC.Services
                     // Here the UTC column is compared with GETUTCDATE()-1, so the cutoff does not
                     // depend on the server's time zone.
                     case Util.DBTypeEnum.SqlServer: sCmd += "CreatedDateGMT<GETUTCDATE()-1"; break;
+                    // As on SQL Server, the UTC column is compared with the current UTC time less a day.
+                    case Util.DBTypeEnum.PostgreSQL: sCmd += "CreatedDateGMT<(now() AT TIME ZONE 'UTC')-INTERVAL '1 day'"; break;
                 }
 
                 DBExec(sCmd);

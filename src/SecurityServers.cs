@@ -125,22 +125,25 @@ namespace Lanrator.Security.RBAC.Services
 
         /// <summary>
         /// Clears both caches for each user that csiAuthGetAllowedUsers returns for the
-        /// organisation; single quotes are doubled, and a null name becomes empty.
+        /// organisation; single quotes are doubled (PostgreSQL takes the name as a parameter), and a
+        /// null name becomes empty.
         /// </summary>
         private static void RefreshCacheByOrgName(string orgName)
         {
             String strCmd = null; 
             Util.DBTypeEnum dbType = Util.GetDBType(Microsoft.Practices.EnterpriseLibrary.Data.DatabaseFactory.CreateDatabase());
             string safeOrgName = (orgName ?? "").Replace("'", "''");
+            object[] values = new object[0];
             switch (dbType)
             {
-                // Oracle needs TABLE(...) to select from a function's result, while SQL Server
-                // selects from the table-valued function directly.
+                // Oracle needs TABLE(...) to select from a function's result, while SQL Server and
+                // PostgreSQL select from the table-valued function directly.
                 case Util.DBTypeEnum.Oracle: strCmd = "SELECT EmployeeName FROM TABLE(csiAuthGetAllowedUsers('" + safeOrgName + "', ''))"; break;
                 case Util.DBTypeEnum.SqlServer: strCmd = "SELECT EmployeeName FROM csiAuthGetAllowedUsers('" + safeOrgName + "', '')"; break;
+                case Util.DBTypeEnum.PostgreSQL: strCmd = "SELECT EmployeeName FROM csiAuthGetAllowedUsers(@p0, '')"; values = new object[] { orgName ?? "" }; break;
             }
-            // For any other database type strCmd stays null and the select fails.
-            DataTable usersList = DataAccessComponentBase.DBSelectAdhoc(strCmd);
+            // For a database type other than these three strCmd stays null and the select fails.
+            DataTable usersList = DataAccessComponentBase.DBSelectAdhoc(strCmd, values);
             foreach (DataRow dr in usersList.Rows)
             {
                 string userName = dr["EmployeeName"].ToString();

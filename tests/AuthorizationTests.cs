@@ -138,14 +138,32 @@ namespace Lanrator.Security.Tests
             Exec("DELETE FROM EmployeeRole WHERE EmployeeId = 1 AND RoleId = 2");
             Assert.Equal("3|7|2|", Modes(session, "alice", "", 0, 100));
 
-            Request("Acme", 3);
             Request("Alice", 1);
             SecurityServers.ProcessCacheRefreshRequests();
 
             Assert.Equal("", Modes(session, "alice", "", 0, 100));
             Assert.DoesNotContain("Engineers", Roles(session));
             Assert.Equal(Scalar("SELECT MAX(SecurityCacheRefreshRequestId) FROM SecurityCacheRefreshRequest"), LastUpdateCacheId());
-            Assert.True(EventLogged("Error while processing the cache refresh request"));
+        }
+
+        [Fact]
+        public void AnOrganisationRequestDropsOnlyItsUsersFromBothCaches()
+        {
+            string alice = Session("alice"), bob = Session("bob");
+            Assert.Equal("3|", Modes(alice, "alice", "O'Brien Ltd", 5, 100));
+            Assert.Equal(new[] { "Engineers", "Users" }, Roles(alice));
+            Assert.Equal(new[] { "Disabled" }, Roles(bob));
+            // alice's role gains a permission for the organisation; alice and bob (who has none
+            // there) both join another role.
+            Exec("INSERT INTO RolePermission VALUES (2, 5, 4, 100, 'PART-3', 'O''Brien Ltd')");
+            Exec("INSERT INTO EmployeeRole VALUES (1, 3), (2, 1)");
+
+            Request("O'Brien Ltd", 3);
+            SecurityServers.ProcessCacheRefreshRequests();
+
+            Assert.Equal("3|4|", Modes(alice, "alice", "O'Brien Ltd", 5, 100));
+            Assert.Equal(new[] { "Disabled", "Engineers", "Users" }, Roles(alice));
+            Assert.Equal(new[] { "Disabled" }, Roles(bob));
         }
 
         [Fact]

@@ -27,10 +27,14 @@ namespace Lanrator.Security.Tests
         }
 
         [Fact]
-        public void TheProcessorReportsTheExpiredLicenceAndGoesOnButStopsWithoutALicenceService()
+        public void TheProcessorRunsEachPassAndReportsTheExpiredLicenceButStopsWithoutALicenceService()
         {
             StartLicenseService();
+            Exec("INSERT INTO SecurityCacheRefreshRequest (EntityName, EntityType, CreatedDate, CreatedDateGMT) VALUES ('bob', 1, @p0, @p1)", DateTime.Now.AddDays(-3), DateTime.UtcNow.AddDays(-3));
             Exec("INSERT INTO SecurityCacheRefreshRequest (EntityName, EntityType) VALUES ('alice', 1)");
+            // With the default timeout of 30 minutes, a session idle for two hours ends and one
+            // idle for 29 minutes stays.
+            string idle = TableSession("ALICE", 120).ActiveUserSessionId, recent = TableSession("CAROL", 29).ActiveUserSessionId;
             List<string> errors = new List<string>();
             SynchronizationProcessor processor = new SynchronizationProcessor();
             processor.OnError += errors.Add;
@@ -39,6 +43,10 @@ namespace Lanrator.Security.Tests
 
             Assert.True(WaitFor(() => EventLogged("License for LanratorApplicationServer is expired, contact your licensing administrator.")));
             Assert.True(WaitFor(() => Scalar("SELECT MAX(SecurityCacheRefreshRequestId) FROM SecurityCacheRefreshRequest").Equals(LastUpdateCacheId())));
+            Assert.True(WaitFor(() => Scalar("SELECT COUNT(*) FROM SecurityCacheRefreshRequest").Equals(1L)));
+            Assert.Equal("alice", Scalar("SELECT EntityName FROM SecurityCacheRefreshRequest"));
+            Assert.True(WaitFor(() => Scalar("SELECT COUNT(*) FROM ActiveUserSession WHERE ActiveUserSessionId = @p0", idle).Equals(0L)));
+            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM ActiveUserSession WHERE ActiveUserSessionId = @p0", recent));
             Assert.Empty(errors);
 
             StopLicenseService();
@@ -47,6 +55,16 @@ namespace Lanrator.Security.Tests
             unlicensed.Start();
             Assert.True(WaitFor(() => errors.Count == 1));
             Assert.StartsWith("License Management Error: ", errors[0]);
+        }
+
+        /// <summary>
+        /// A session only in the table, last used the given minutes ago.
+        /// </summary>
+        private static ActiveUserSession TableSession(string user, int minutesAgo)
+        {
+            ActiveUserSession session = new ActiveUserSession { UserName = user, UserDomain = Domain, ApplicationName = "DESIGNER", LastActivityDate = DateTime.Now.AddMinutes(-minutesAgo) };
+            session.DBInsert();
+            return session;
         }
 
         private static CacheItem SessionItem(string key)
@@ -61,8 +79,7 @@ namespace Lanrator.Security.Tests
         /// </summary>
         private static ActiveUserSession CachedSession(string user, int cacheMinutesAgo, int tableMinutesAgo)
         {
-            ActiveUserSession session = new ActiveUserSession { UserName = user, UserDomain = Domain, ApplicationName = "DESIGNER", LastActivityDate = DateTime.Now.AddMinutes(-tableMinutesAgo) };
-            session.DBInsert();
+            ActiveUserSession session = TableSession(user, tableMinutesAgo);
             UserSession.GetSession(session.ActiveUserSessionId);
             Exec("UPDATE ActiveUserSession SET LastActivityDate = @p0, LastActivityDateGMT = @p1 WHERE ActiveUserSessionId = @p2", session.LastActivityDate, session.LastActivityDateGMT, session.ActiveUserSessionId);
             SessionItem(session.ActiveUserSessionId).SetLastAccessedTime(DateTime.Now.AddMinutes(-cacheMinutesAgo));

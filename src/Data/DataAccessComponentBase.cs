@@ -118,14 +118,20 @@ namespace Lanrator.Data
             Exec(null, sql, key.GetValue(this, null));
         }
 
-        public void DBExec(string sql)
+        /// <summary>
+        /// Runs a statement whose values @p0, @p1, ... are given in order.
+        /// </summary>
+        public void DBExec(string sql, params object[] values)
         {
-            Exec(null, sql);
+            Exec(null, sql, values);
         }
 
-        public static DataTable DBSelectAdhoc(string sql)
+        /// <summary>
+        /// Runs a query whose values @p0, @p1, ... are given in order.
+        /// </summary>
+        public static DataTable DBSelectAdhoc(string sql, params object[] values)
         {
-            return Select(sql);
+            return Select(sql, values);
         }
 
         /// <summary>

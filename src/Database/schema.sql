@@ -90,6 +90,17 @@ LANGUAGE sql STABLE AS $$
     ORDER BY r.RoleName
 $$;
 
+-- The users whose roles hold a permission for the organisation; the second argument is not used.
+CREATE FUNCTION csiAuthGetAllowedUsers(p_OrganizationName varchar, p_Unused varchar)
+RETURNS TABLE (EmployeeName varchar)
+LANGUAGE sql STABLE AS $$
+    SELECT DISTINCT e.EmployeeName
+    FROM Employee e
+    JOIN EmployeeRole er ON er.EmployeeId = e.EmployeeId
+    JOIN RolePermission p ON p.RoleId = er.RoleId
+    WHERE upper(p.OrganizationName) = upper(p_OrganizationName)
+$$;
+
 CREATE TABLE SiteState (
     LicExpNotificationState integer
 );
