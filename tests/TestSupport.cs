@@ -59,7 +59,7 @@ namespace Lanrator.Security.Tests
 
         public static object Scalar(string sql, params object[] values)
         {
-            return DataAccessComponentBase.Select(sql, values).Rows[0][0];
+            return DataAccessComponentBase.DBSelectAdhoc(sql, values).Rows[0][0];
         }
 
         public static object LastUpdateCacheId()

@@ -77,7 +77,7 @@ namespace Lanrator.Data
         /// </summary>
         public object[] DBSelectMultiple(string filter, string orderBy)
         {
-            DataTable dt = Select(BuildSelect(filter, orderBy));
+            DataTable dt = DBSelectAdhoc(BuildSelect(filter, orderBy));
             object[] items = new object[dt.Rows.Count];
             for (int i = 0; i < items.Length; i++)
             {
@@ -131,7 +131,16 @@ namespace Lanrator.Data
         /// </summary>
         public static DataTable DBSelectAdhoc(string sql, params object[] values)
         {
-            return Select(sql, values);
+            Database db = DatabaseFactory.CreateDatabase();
+            using (DbConnection connection = db.CreateConnection())
+            {
+                connection.Open();
+                DbDataAdapter adapter = db.DbProviderFactory.CreateDataAdapter();
+                adapter.SelectCommand = CreateCommand(connection, null, sql, values);
+                DataTable dt = new DataTable();
+                adapter.Fill(dt);
+                return dt;
+            }
         }
 
         /// <summary>
@@ -150,23 +159,6 @@ namespace Lanrator.Data
         #endregion Public Methods
 
         #region Command Execution
-
-        /// <summary>
-        /// Runs a query whose values @p0, @p1, ... are given in order.
-        /// </summary>
-        internal static DataTable Select(string sql, params object[] values)
-        {
-            Database db = DatabaseFactory.CreateDatabase();
-            using (DbConnection connection = db.CreateConnection())
-            {
-                connection.Open();
-                DbDataAdapter adapter = db.DbProviderFactory.CreateDataAdapter();
-                adapter.SelectCommand = CreateCommand(connection, null, sql, values);
-                DataTable dt = new DataTable();
-                adapter.Fill(dt);
-                return dt;
-            }
-        }
 
         internal static int Exec(DbTransaction transaction, string sql, params object[] values)
         {
@@ -201,7 +193,7 @@ namespace Lanrator.Data
 
         private int DBSelectSingle(string filter, params object[] values)
         {
-            DataTable dt = Select(BuildSelect(filter, null), values);
+            DataTable dt = DBSelectAdhoc(BuildSelect(filter, null), values);
             if (dt.Rows.Count > 0)
                 Util.LoadFromDataRow(this, dt.Rows[0]);
             return dt.Rows.Count;

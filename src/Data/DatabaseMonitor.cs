@@ -39,7 +39,7 @@ namespace Lanrator.Data
                 DatabaseStateEnum newState = DatabaseStateEnum.Online;
                 try
                 {
-                    DataAccessComponentBase.Select("SELECT 1");
+                    DataAccessComponentBase.DBSelectAdhoc("SELECT 1");
                 }
                 catch (Exception)
                 {

@@ -13,7 +13,7 @@ namespace Lanrator.Data
         /// </summary>
         public static string GetLabelText(int labelId)
         {
-            DataTable dt = DataAccessComponentBase.Select("SELECT LabelText FROM InSiteLabel WHERE LabelId = @p0", labelId);
+            DataTable dt = DataAccessComponentBase.DBSelectAdhoc("SELECT LabelText FROM InSiteLabel WHERE LabelId = @p0", labelId);
             return dt.Rows.Count == 0 ? string.Empty : dt.Rows[0][0].ToString();
         }
     }

@@ -20,7 +20,7 @@ namespace Lanrator.Data
         /// </summary>
         public static string GetValue(string name, string defaultValue, bool useCache)
         {
-            DataTable dt = DataAccessComponentBase.Select("SELECT TValue FROM InsiteSiteInfo WHERE TName = @p0", name);
+            DataTable dt = DataAccessComponentBase.DBSelectAdhoc("SELECT TValue FROM InsiteSiteInfo WHERE TName = @p0", name);
             if (dt.Rows.Count == 0 || dt.Rows[0][0] == DBNull.Value)
                 return defaultValue;
             return dt.Rows[0][0].ToString();

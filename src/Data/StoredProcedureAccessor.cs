@@ -35,7 +35,7 @@ namespace Lanrator.Data
         public DataTable ExecuteDataTable()
         {
             string sql = string.Format("SELECT * FROM {0}({1})", mProcedureName, string.Join(", ", mInValues.Select((v, i) => "@p" + i)));
-            return DataAccessComponentBase.Select(sql, mInValues.ToArray());
+            return DataAccessComponentBase.DBSelectAdhoc(sql, mInValues.ToArray());
         }
     }
 }
