@@ -35,13 +35,13 @@ namespace Lanrator.Security.RBAC.Services
       // account for the local machine peculiarities here
       if (IsLocalComputer(ref domain))
       {
-        PrincipalContext localMachine = new PrincipalContext(ContextType.Machine, domain);
-        retVal = localMachine.ValidateCredentials(user, password, ContextOptions.Negotiate);
+        using (PrincipalContext localMachine = new PrincipalContext(ContextType.Machine, domain))
+          retVal = localMachine.ValidateCredentials(user, password, ContextOptions.Negotiate);
       }
       else
       {
-        PrincipalContext context = new PrincipalContext(ContextType.Domain, domain);
-        retVal = context.ValidateCredentials(user, password, ContextOptions.Negotiate | ContextOptions.Signing | ContextOptions.Sealing);
+        using (PrincipalContext context = new PrincipalContext(ContextType.Domain, domain))
+          retVal = context.ValidateCredentials(user, password, ContextOptions.Negotiate | ContextOptions.Signing | ContextOptions.Sealing);
       }
 
       return retVal;
@@ -52,15 +52,11 @@ namespace Lanrator.Security.RBAC.Services
       long dwMaxPwdAge = -1;
 
       DirectoryContext context = new DirectoryContext(DirectoryContextType.Domain, userDomain, userDomain + "\\" + userName, password);
-      Domain domain = Domain.GetDomain(context);
-      DirectoryEntry defaultNamingContext = domain.GetDirectoryEntry();
-      if ((((int)defaultNamingContext.Properties["pwdProperties"][0]) & 0x00000001) == 0x0000001)
+      // pwdProperties bit 0x1 is password complexity, not expiry: a maxPwdAge of 0 means unlimited.
+      using (Domain domain = Domain.GetDomain(context))
+      using (DirectoryEntry defaultNamingContext = domain.GetDirectoryEntry())
       {
         dwMaxPwdAge = LongFromLargeInteger(defaultNamingContext.Properties["maxPwdAge"][0]);
-      }
-      else
-      {
-        dwMaxPwdAge = 0;
       }
 
       return dwMaxPwdAge;
@@ -75,35 +71,38 @@ namespace Lanrator.Security.RBAC.Services
       {
         try
         {
-          PrincipalContext context = new PrincipalContext(ContextType.Domain, userDomain, null, ContextOptions.Negotiate | ContextOptions.Signing | ContextOptions.Sealing, userDomain + "\\" + userName, password);
-          UserPrincipal user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, userName);
-          if (user != null)
+          using (PrincipalContext context = new PrincipalContext(ContextType.Domain, userDomain, null, ContextOptions.Negotiate | ContextOptions.Signing | ContextOptions.Sealing, userDomain + "\\" + userName, password))
+          using (UserPrincipal user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, userName))
           {
-            if (!user.PasswordNeverExpires)
+            if (user != null)
             {
-              DateTime LastPasswordSet = (DateTime)user.LastPasswordSet;
-              long lMaxPwdAge = GetPasswordAgeForDomain(userDomain, userName, password);
-
-              if (lMaxPwdAge > 0)
+              if (!user.PasswordNeverExpires)
               {
-                TimeSpan maxpasswordageTimeSpan = TimeSpan.FromTicks(lMaxPwdAge);
-                ExpiryDate = LastPasswordSet.Add(maxpasswordageTimeSpan);
+                DateTime LastPasswordSet = (DateTime)user.LastPasswordSet;
+                long lMaxPwdAge = GetPasswordAgeForDomain(userDomain, userName, password);
+
+                if (lMaxPwdAge > 0)
+                {
+                  TimeSpan maxpasswordageTimeSpan = TimeSpan.FromTicks(lMaxPwdAge);
+                  ExpiryDate = LastPasswordSet.Add(maxpasswordageTimeSpan);
+                }
+                else
+                {
+                  ExpiryDate = DateTime.MaxValue;
+                }
               }
               else
               {
                 ExpiryDate = DateTime.MaxValue;
               }
-            }
-            else
-            {
-              ExpiryDate = DateTime.MaxValue;
-            }
 
 
+            }
           }
         }
-        catch (Exception)
+        catch (Exception e)
         {
+          System.Diagnostics.Trace.WriteLine("Error retrieving User's Password Expiration: " + e.Message);
         }
       }
       else

@@ -56,24 +56,10 @@ namespace Lanrator.Security.RBAC.Services
       {
         // Found entry
         SearchResultAttributeCollection attributes = response.Entries[0].Attributes;
-        if (attributes.Contains(pwdProperties))
+        // pwdProperties bit 0x1 is password complexity, not expiry: a maxPwdAge of 0 means unlimited.
+        if (attributes.Contains(pwdAge))
         {
-          long lngProperties = long.Parse(attributes[pwdProperties][0].ToString());
-
-          if ((lngProperties & 0x00000001) == 0x0000001)
-          {
-
-            if (attributes.Contains(pwdAge))
-            {
-              dwMaxPwdAge = (long.Parse(attributes[pwdAge][0].ToString()) * -1);
-            }
-          }
-
-          else
-          {
-            dwMaxPwdAge = 0;
-          }
-
+          dwMaxPwdAge = (long.Parse(attributes[pwdAge][0].ToString()) * -1);
         }
 
       }

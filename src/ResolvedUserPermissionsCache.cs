@@ -18,7 +18,8 @@ namespace Lanrator.Security.RBAC.Services
       CacheManager manager = (CacheManager)CacheFactory.GetCacheManager(CACHENAME);
 
       // Caches on: "userName|filter"
-      string hashKey = (filter == null ? userName : userName + "|" + filter);
+      // (a null filter gives "userName|", apart from the permissions object cached on "userName").
+      string hashKey = userName + "|" + filter;
       hashKey = hashKey.ToUpper();
       dt = (System.Data.DataTable)manager.GetData(hashKey);
 

@@ -118,8 +118,9 @@ namespace Lanrator.Security.RBAC.Services
                 mThisServer.LastActivityDate = System.DateTime.Now;
                 mThisServer.DBUpdate();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.WriteLine("Exception during processing of Cache Refresh Requests: " + ex.Message);
             }
         }
 

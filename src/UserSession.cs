@@ -57,7 +57,8 @@ namespace Lanrator.Security.RBAC.Services
         public static ActiveUserSession GetSession(string userSessionGuid)
         {
             ActiveUserSession session = (ActiveUserSession)mSessionCache.GetData(userSessionGuid);
-            if (session == null)
+            // The cache also holds each session under its name-based key, which is no session id.
+            if (session == null || session.ActiveUserSessionId != userSessionGuid)
             {
                 // Try to add from DB
                 session = new ActiveUserSession();
@@ -144,7 +145,7 @@ namespace Lanrator.Security.RBAC.Services
         public static void Destroy(string userSessionGuid)
         {
             ActiveUserSession session = (ActiveUserSession)mSessionCache.GetData(userSessionGuid);
-            if (session == null)
+            if (session == null || session.ActiveUserSessionId != userSessionGuid)
             {
                 session = new ActiveUserSession(userSessionGuid);
             }
@@ -249,7 +250,7 @@ namespace Lanrator.Security.RBAC.Services
 
                 if (dSession.ActiveUserSessionId == null || dSession.ActiveUserSessionId.Length == 0 || dSession.LastActivityDate == Lanrator.Data.Util.GetNullDate())
                 {
-                    if (Util.GetDateTimeWithoutMilliseconds(cItem.LastAccessedTime.AddMinutes(sliderTime - 1).ToUniversalTime()) 
+                    if (Util.GetDateTimeWithoutMilliseconds(cItem.LastAccessedTime.AddMinutes(sliderTime).ToUniversalTime()) 
                         > Util.GetDateTimeWithoutMilliseconds(DateTime.Now.ToUniversalTime()))
                     {
                         // Insert a new row for a newly created session object in cache
@@ -276,7 +277,7 @@ namespace Lanrator.Security.RBAC.Services
                     }
                 }
 
-                if (Util.GetDateTimeWithoutMilliseconds(cItem.LastAccessedTime.AddMinutes(sliderTime - 1).ToUniversalTime()) 
+                if (Util.GetDateTimeWithoutMilliseconds(cItem.LastAccessedTime.AddMinutes(sliderTime).ToUniversalTime()) 
                     <= Util.GetDateTimeWithoutMilliseconds(DateTime.Now.ToUniversalTime()))
                 {
                     keys2delete[cSession.ActiveUserSessionId] = cSession.CacheKeyName;

@@ -59,15 +59,17 @@ namespace Lanrator.Security.Tests
         }
 
         [Theory]
-        [InlineData("AD", 40, 0x200, 1)]
-        [InlineData("LDAP", 40, 0x200, 1)]
-        [InlineData("AD", 10, 0x200, -1)]
-        [InlineData("LDAP", 10, 0x200, -1)]
-        [InlineData("AD", 40, 0x10200, -1)]
-        [InlineData("LDAP", 40, 0x10200, -1)]
-        public void LoginWithPasswordExpirationGivesTheDaysLeftWithinTheWarning(string authenticationType, int daysAgo, int accountControl, int expected)
+        [InlineData("AD", 40, 0x200, 1, 1)]
+        [InlineData("LDAP", 40, 0x200, 1, 1)]
+        [InlineData("AD", 40, 0x200, 0, 1)]
+        [InlineData("LDAP", 40, 0x200, 0, 1)]
+        [InlineData("AD", 10, 0x200, 1, -1)]
+        [InlineData("LDAP", 10, 0x200, 1, -1)]
+        [InlineData("AD", 40, 0x10200, 1, -1)]
+        [InlineData("LDAP", 40, 0x10200, 1, -1)]
+        public void LoginWithPasswordExpirationGivesTheDaysLeftWithinTheWarning(string authenticationType, int daysAgo, int accountControl, int pwdProperties, int expected)
         {
-            WriteDirectory(daysAgo, accountControl);
+            WriteDirectory(daysAgo, accountControl, pwdProperties);
             AuthenticationService service = Service(authenticationType);
             string session = null;
             int daysRemaining = 99;
@@ -91,6 +93,11 @@ namespace Lanrator.Security.Tests
             Assert.False(service.ReAuthenticatePassword(session, "carol", Encrypt("Secret3")).IsSuccess);
             Assert.True(service.AuthenticateImpersonator(session, "alice", Domain, "carol", Encrypt("Secret3")).IsSuccess);
             Assert.False(service.AuthenticateImpersonator(session, "alice", Domain, "carol", Encrypt("wrong")).IsSuccess);
+            // The session's cache key by name is no session id.
+            string nameKey = ActiveUserSession.GetCacheKeyName("alice", Domain, "Designer");
+            Assert.False(service.ValidateSession(nameKey).IsSuccess);
+            service.Logout(nameKey);
+            Assert.True(service.ValidateSession(session).IsSuccess);
 
             Assert.True(service.Logout(session).IsSuccess);
             Assert.Equal(0, SessionCount());

@@ -79,6 +79,9 @@ namespace Lanrator.Security.Tests
             Assert.Equal(new[] { 3, 7, 2, 1 }, all.Select(p => p.PermissionMode));
             Assert.Equal("O'Brien Ltd", all[0].OrganizationName);
             Assert.Equal(new[] { "Engineers", "Users" }, Roles(session));
+            // The unfiltered table and the cached permissions object live side by side.
+            Assert.Equal(4, ResolvedUserPermissionsCache.GetByUserNameAndFilter("alice", null).Rows.Count);
+            Assert.Equal(4, AllPermissions(session).Count);
         }
 
         [Fact]

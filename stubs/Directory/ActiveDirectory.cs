@@ -1,5 +1,6 @@
 // Stand-in for System.DirectoryServices.ActiveDirectory and .AccountManagement over the
-// directory file (see DirectoryFile.cs); only the members the security server calls.
+// directory file (see DirectoryFile.cs); only the members the security server calls. Dispose has
+// nothing to release: the file is read and closed on each call.
 using System;
 
 namespace System.DirectoryServices.ActiveDirectory
@@ -19,7 +20,7 @@ namespace System.DirectoryServices.ActiveDirectory
         public string Name { get; private set; }
     }
 
-    public class Domain
+    public class Domain : IDisposable
     {
         private readonly DirectoryFileEntry mEntry;
 
@@ -39,6 +40,10 @@ namespace System.DirectoryServices.ActiveDirectory
         public DirectoryEntry GetDirectoryEntry()
         {
             return new DirectoryEntry(mEntry);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
@@ -68,7 +73,7 @@ namespace System.DirectoryServices.AccountManagement
     /// A domain, or the local machine, whose accounts are those of the directory entries under
     /// dc=name.
     /// </summary>
-    public class PrincipalContext
+    public class PrincipalContext : IDisposable
     {
         public PrincipalContext(ContextType contextType, string name)
         {
@@ -86,9 +91,13 @@ namespace System.DirectoryServices.AccountManagement
         {
             return DirectoryFile.CheckPassword(Name, userName, password);
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class UserPrincipal
+    public class UserPrincipal : IDisposable
     {
         private const int UF_DONT_EXPIRE_PASSWD = 0x00010000;
 
@@ -108,5 +117,9 @@ namespace System.DirectoryServices.AccountManagement
         public bool PasswordNeverExpires { get; private set; }
 
         public DateTime? LastPasswordSet { get; private set; }
+
+        public void Dispose()
+        {
+        }
     }
 }

@@ -83,7 +83,7 @@ namespace System.DirectoryServices
     /// A directory entry; large-integer attributes (maxPwdAge, pwdLastSet) come as LargeInteger,
     /// other numbers as int, the rest as strings.
     /// </summary>
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private static readonly string[] kLargeIntegerAttributes = { "maxPwdAge", "pwdLastSet" };
 
@@ -108,6 +108,10 @@ namespace System.DirectoryServices
         }
 
         public PropertyCollection Properties { get; private set; }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class PropertyCollection : Dictionary<string, PropertyValueCollection>
