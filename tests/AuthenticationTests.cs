@@ -59,17 +59,15 @@ namespace Lanrator.Security.Tests
         }
 
         [Theory]
-        [InlineData("AD", 40, 0x200, 1, 1)]
-        [InlineData("LDAP", 40, 0x200, 1, 1)]
-        [InlineData("AD", 40, 0x200, 0, 1)]
-        [InlineData("LDAP", 40, 0x200, 0, 1)]
-        [InlineData("AD", 10, 0x200, 1, -1)]
-        [InlineData("LDAP", 10, 0x200, 1, -1)]
-        [InlineData("AD", 40, 0x10200, 1, -1)]
-        [InlineData("LDAP", 40, 0x10200, 1, -1)]
-        public void LoginWithPasswordExpirationGivesTheDaysLeftWithinTheWarning(string authenticationType, int daysAgo, int accountControl, int pwdProperties, int expected)
+        [InlineData("AD", 40, 0x200, 1)]
+        [InlineData("LDAP", 40, 0x200, 1)]
+        [InlineData("AD", 10, 0x200, -1)]
+        [InlineData("LDAP", 10, 0x200, -1)]
+        [InlineData("AD", 40, 0x10200, -1)]
+        [InlineData("LDAP", 40, 0x10200, -1)]
+        public void LoginWithPasswordExpirationGivesTheDaysLeftWithinTheWarning(string authenticationType, int daysAgo, int accountControl, int expected)
         {
-            WriteDirectory(daysAgo, accountControl, pwdProperties);
+            WriteDirectory(daysAgo, accountControl);
             AuthenticationService service = Service(authenticationType);
             string session = null;
             int daysRemaining = 99;

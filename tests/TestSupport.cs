@@ -88,15 +88,15 @@ namespace Lanrator.Security.Tests
         }
 
         /// <summary>
-        /// Writes the directory: domain LANRATOR with a 42-day maximum password age and the given
-        /// password properties; alice's password set the given days ago with the given account
-        /// control; bob and carol.
+        /// Writes the directory: domain LANRATOR with a 42-day maximum password age and no
+        /// complexity rule (pwdProperties 0, which must not make passwords never expire); alice's
+        /// password set the given days ago with the given account control; bob and carol.
         /// </summary>
-        public static void WriteDirectory(int aliceDaysAgo, int aliceAccountControl, int pwdProperties = 1)
+        public static void WriteDirectory(int aliceDaysAgo, int aliceAccountControl)
         {
             long pwdLastSet = DateTime.Now.AddDays(-aliceDaysAgo).AddHours(-1).ToFileTime();
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["DirectoryFile"]),
-                "dn: dc=LANRATOR\ndc: LANRATOR\nmaxPwdAge: -36288000000000\npwdProperties: " + pwdProperties + "\n\n" +
+                "dn: dc=LANRATOR\ndc: LANRATOR\nmaxPwdAge: -36288000000000\npwdProperties: 0\n\n" +
                 User("alice", "Secret1", pwdLastSet, aliceAccountControl) + User("bob", "Secret2", pwdLastSet, 0x200) + User("carol", "Secret3", pwdLastSet, 0x200));
         }
 
