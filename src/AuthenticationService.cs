@@ -96,15 +96,15 @@ namespace Lanrator.Security.RBAC.Services
 
         public ResultStatus LoginFromXMLClient(string userName, string rawpassword, ref string sessionGuid)
         {
-            ResultStatus retults = new ResultStatus("", true);
+            ResultStatus results = new ResultStatus("", true);
 
             string userDomain = GetUserDomain(userName);
-            retults = InternalLogin(userDomain, userName, rawpassword); // Authenticate User
-            if (retults.IsSuccess)
+            results = InternalLogin(userDomain, userName, rawpassword); // Authenticate User
+            if (results.IsSuccess)
             {
-                retults = CreateSession(userDomain, userName, "Xml Client", ref sessionGuid);
+                results = CreateSession(userDomain, userName, "Xml Client", ref sessionGuid);
             }
-            return retults;
+            return results;
         }
 
         public ResultStatus LoginFromClient(string userDomain, string userName, string rawpassword, string appName, ref string sessionGuid)
