@@ -47,9 +47,9 @@ namespace Lanrator.Security.RBAC.Services
       if (ActiveSession == null)
         return new ResultStatus("Session validation failed.", false);
 
-      ResolvedUserPermissions Permission = ResolvedUserPermissionsCache.GetByUserName(ActiveSession.UserName);
+      ResolvedUserPermissions userPermissions = ResolvedUserPermissionsCache.GetByUserName(ActiveSession.UserName);
 
-      CreatePermissionListFromDataTable(Permission.PermissionTable, ref Permissions);
+      CreatePermissionListFromDataTable(userPermissions.PermissionTable, ref Permissions);
 
       return new ResultStatus("", true);
 
@@ -62,8 +62,8 @@ namespace Lanrator.Security.RBAC.Services
       if (ActiveSession == null)
         return new ResultStatus("Session validation failed.", false);
 
-      ResolvedUserRoles roleTable = ResolvedUserRolesCache.GetByUserName(ActiveSession.UserName);
-      CreateRoleListFromDataTable(roleTable.RoleTable, ref Roles);
+      ResolvedUserRoles userRoles = ResolvedUserRolesCache.GetByUserName(ActiveSession.UserName);
+      CreateRoleListFromDataTable(userRoles.RoleTable, ref Roles);
 
       return new ResultStatus("", true);
     }

@@ -68,8 +68,8 @@ namespace Lanrator.Security.RBAC.Services
 
             // Database members are also cleared from the permissions cache, which the cached-entry
             // pass above leaves alone.
-            DataTable rolesList = ResolvedUserRoles.GetMembersFromDatabase(roleName);
-            foreach (DataRow dr in rolesList.Rows)
+            DataTable membersList = ResolvedUserRoles.GetMembersFromDatabase(roleName);
+            foreach (DataRow dr in membersList.Rows)
             {
                 string userName = dr["EmployeeName"].ToString();
                 RemoveByUserName(userName);
