@@ -22,7 +22,7 @@ namespace Lanrator.Security.RBAC.Services
       mEnableLogonCache = enableLogonCache;
       mLogonCacheLifetimeInMinutes = logonCacheLifetimeInMinutes;
 
-      mLoggedInUserCache = (CacheManager)CacheFactory.GetCacheManager("LogonUserCache");
+      mLoggedInUserCache = CacheFactory.GetCacheManager("LogonUserCache");
     }
 
     /// <summary>

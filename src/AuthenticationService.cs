@@ -72,7 +72,7 @@ namespace Lanrator.Security.RBAC.Services
             //Get the password expiration threshold to display password expiration warning
             mPasswordExpirationWarningDays = int.Parse(SiteConfig.GetValue("RBACPasswordExpirationWarning", "14"));
             //Get the concurrent users count for the server
-            CacheManager cacheManager = (CacheManager)CacheFactory.GetCacheManager("GenericCache");
+            CacheManager cacheManager = CacheFactory.GetCacheManager("GenericCache");
             mConcurrentUsersCount = (int)cacheManager.GetData("ConcurrentUsersCount");
         }
 

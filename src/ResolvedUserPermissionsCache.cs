@@ -15,7 +15,7 @@ namespace Lanrator.Security.RBAC.Services
       userName = userName.ToUpper();
 
 		  System.Data.DataTable dt = null;
-      CacheManager manager = (CacheManager)CacheFactory.GetCacheManager(CACHENAME);
+      CacheManager manager = CacheFactory.GetCacheManager(CACHENAME);
 
       // Caches on: "userName|filter"
       // (a null filter gives "userName|", apart from the permissions object cached on "userName").
@@ -58,7 +58,7 @@ namespace Lanrator.Security.RBAC.Services
     {
       userName = userName.ToUpper();
 
-      CacheManager manager = (CacheManager)CacheFactory.GetCacheManager(CACHENAME);
+      CacheManager manager = CacheFactory.GetCacheManager(CACHENAME);
       ResolvedUserPermissions permissionObj = (ResolvedUserPermissions)manager.GetData(userName);
       if (permissionObj == null)
       {
@@ -73,7 +73,7 @@ namespace Lanrator.Security.RBAC.Services
     public static void RemoveByUserName(string userName)
     {
       userName = userName.ToUpper();
-      CacheManager manager = (CacheManager)CacheFactory.GetCacheManager(CACHENAME);
+      CacheManager manager = CacheFactory.GetCacheManager(CACHENAME);
       manager.Remove(userName);
 
       // need to search for user in cache.
@@ -94,7 +94,7 @@ namespace Lanrator.Security.RBAC.Services
 
     public static void RemoveByRoleName(string roleName)
     {
-      CacheManager manager = (CacheManager)CacheFactory.GetCacheManager(CACHENAME);
+      CacheManager manager = CacheFactory.GetCacheManager(CACHENAME);
 
       // need to search for role in cache.
       System.Reflection.FieldInfo realCacheField = manager.GetType().GetField("realCache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);

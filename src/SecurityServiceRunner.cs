@@ -180,7 +180,7 @@ namespace Lanrator.Security.RBAC.Services
         {
          
                 // Any state other than Offline counts as up.
-                mAuthenticationServiceInstance.IsDatabaseUp = e.NewState != DatabaseMonitor.DatabaseStateEnum.Offline ? true : false;
+                mAuthenticationServiceInstance.IsDatabaseUp = e.NewState != DatabaseMonitor.DatabaseStateEnum.Offline;
          
         }
 

@@ -162,7 +162,7 @@ namespace Lanrator.Security.RBAC.Services
 
         static UserSession()
         {
-            mSessionCache = (CacheManager)CacheFactory.GetCacheManager("ActiveUserSessionCache");
+            mSessionCache = CacheFactory.GetCacheManager("ActiveUserSessionCache");
             mIdleSessionTimeoutInMinutes = int.Parse(SiteConfig.GetValue("RBACIdleSessionTimeout", "30"));
         }
 
@@ -215,13 +215,13 @@ namespace Lanrator.Security.RBAC.Services
         /// </summary>
         public static void TimeoutIdleSessions()
         {
-            System.Reflection.MemberInfo realCacheField = mSessionCache.GetType().GetField("realCache", BindingFlags.Instance | BindingFlags.NonPublic);
-            Cache realCache = (Cache) ((System.Reflection.FieldInfo) realCacheField).GetValue(mSessionCache);
+            FieldInfo realCacheField = mSessionCache.GetType().GetField("realCache", BindingFlags.Instance | BindingFlags.NonPublic);
+            Cache realCache = (Cache) realCacheField.GetValue(mSessionCache);
 
             // Add DB session data to dic.
             ActiveUserSession dummySess = new ActiveUserSession();
             Dictionary<string, ActiveUserSession> dbSessionDic = new Dictionary<string, ActiveUserSession>();
-            foreach (ActiveUserSession ses in (object[]) dummySess.DBSelectMultiple())
+            foreach (ActiveUserSession ses in dummySess.DBSelectMultiple())
             {
                 dbSessionDic.Add(ses.ActiveUserSessionId, ses);
             }
