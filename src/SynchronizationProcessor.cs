@@ -157,8 +157,7 @@ namespace Lanrator.Security.RBAC.Services
             {
                 try
                 {
-                    SecurityCacheRefreshRequest scrr = new SecurityCacheRefreshRequest();
-                    scrr.CleanOld();
+                    new SecurityCacheRefreshRequest().CleanOld();
                 }
                 catch (ThreadAbortException ex)
                 {
